@@ -41,7 +41,7 @@ namespace MatchSnap
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
             // Scale the fixed sizes by hand for the current DPI.
-            float su = DeviceDpi / 96f;
+            float su = CurrentAutoScaleDimensions.Width / 96f;
             // At 144 DPI, su is 1.5, giving a 630 × 450 client area.
             ClientSize = new Size((int)(420 * su), (int)(300 * su));
 
@@ -116,7 +116,7 @@ namespace MatchSnap
             l.AutoSize = true;
             l.Margin = new Padding(0, 8, 6, 0);
             row.Controls.Add(l);
-            float su = DeviceDpi / 96f;
+            float su = CurrentAutoScaleDimensions.Width / 96f;
             // 56 × 28 at 96 DPI, scaled like the dialog size.
             btn.Size = new Size((int)(56 * su), (int)(28 * su));
             btn.FlatStyle = FlatStyle.Flat;

@@ -74,7 +74,7 @@ namespace MatchSnap
             StartPosition = FormStartPosition.CenterScreen;
 
             // At 144 DPI the factor is 1.5, giving a 960×690 client area.
-            var scale = DeviceDpi / 96f;
+            var scale = CurrentAutoScaleDimensions.Width / 96f;
             ClientSize = new Size((int)(640 * scale), (int)(460 * scale));
             MinimumSize = new Size((int)(380 * scale), (int)(300 * scale));
 
