@@ -24,21 +24,30 @@ namespace MatchSnap.Tests
 
         static Ui()
         {
-            // Settings and failing captures go to the tests' own folder, never the user's.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "matchsnap-tests-" + Guid.NewGuid().ToString("N")));
             var ready = new ManualResetEventSlim();
             Control made = null;   // a static field can't be touched from the thread while this constructor runs
+            Exception failed = null;
             var t = new Thread(() =>
             {
-                made = new Control();
-                made.CreateControl();
+                try
+                {
+                    // GDI+ first: Mono's Windows Forms, started before it, now and then can't open the display.
+                    var font = SystemFonts.DefaultFont;
+                    made = new Control();
+                    made.CreateControl();
+                }
+                catch (Exception e) { failed = e; }
                 ready.Set();
-                Application.Run();
+                if (failed == null) Application.Run();
             }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
             ready.Wait();
+            if (failed != null) throw new InvalidOperationException("the UI thread did not start", failed);
             host = made;
+            // Settings and failing captures go to the tests' own folder, never the user's. Set once the
+            // display is open, so that no thread reads the environment while it changes.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "matchsnap-tests-" + Guid.NewGuid().ToString("N")));
         }
 
         public static string SettingsFile =>

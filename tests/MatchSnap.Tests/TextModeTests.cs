@@ -75,7 +75,7 @@ namespace MatchSnap.Tests
         [Fact]
         public void ACaptureWithNoNumberIsKeptAndTheFolderStaysBounded()
         {
-            var reader = new NumberReader();
+            var reader = Ui.Run(() => new NumberReader());   // made on the UI thread, as MainForm does
             Assert.True(reader.Available, reader.Error);
             using (var blank = new Bitmap(60, 30))
             {
