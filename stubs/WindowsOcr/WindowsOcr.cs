@@ -29,14 +29,12 @@ namespace Windows.Foundation
 
     public struct Rect
     {
+        // The real signature; only the height is read.
         public Rect(double x, double y, double width, double height)
         {
-            X = x; Y = y; Width = width; Height = height;
+            Height = height;
         }
 
-        public double X { get; }
-        public double Y { get; }
-        public double Width { get; }
         public double Height { get; }
     }
 }

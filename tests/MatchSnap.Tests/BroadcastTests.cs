@@ -19,7 +19,7 @@ namespace MatchSnap.Tests
                 using (var tablet = new PushClient(9130))
                 using (var png = new Bitmap(new MemoryStream(tablet.Next("SNP1").Payload)))
                     Assert.Equal(new Size(320, 240), png.Size);
-                Assert.Contains("Sending the picture", app.Get(() => Ui.All(app.Form).OfType<Label>().Select(l => l.Text).First(t => t.StartsWith("Sending"))));
+                Assert.Equal("Sending the picture (enlarged)", app.Reading);
             }
         }
 
