@@ -2,6 +2,7 @@
 // members UsbDiagnosis.Check calls. Every query answers the Win32_PnPEntity rows (PNPDeviceID,
 // Name, ConfigManagerErrorCode) of the devices listed in the file that WMI_PNP_DEVICES names, one
 // device a line: PNPDeviceID, name and error code, tab-separated. No variable or no file: no device.
+// Built into the program only off Windows; a Windows build references the real System.Management.
 using System;
 using System.Collections;
 using System.Collections.Generic;
