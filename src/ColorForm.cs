@@ -168,8 +168,8 @@ namespace MatchSnap
             }
             using (Font f = new System.Drawing.Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel))
             using (SolidBrush fore = new SolidBrush(Fore))
+            using (StringFormat sf = new StringFormat())
             {
-                StringFormat sf = new StringFormat();
                 sf.Alignment = StringAlignment.Center;
                 sf.LineAlignment = StringAlignment.Center;
                 g.DrawString(sample, f, fore, r, sf);

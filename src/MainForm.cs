@@ -530,9 +530,10 @@ namespace MatchSnap
 
         private Bitmap Grab(Rectangle r)
         {
+            Bitmap bmp = null;
             try
             {
-                var bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppRgb);
+                bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppRgb);
                 using (var g = Graphics.FromImage(bmp))
                     g.CopyFromScreen(r.X, r.Y, 0, 0, r.Size, CopyPixelOperation.SourceCopy);
                 // A successful capture clears the error, so the status warning disappears as soon
@@ -543,6 +544,7 @@ namespace MatchSnap
             catch (Exception ex)
             {
                 captureError = ex.Message;
+                bmp?.Dispose();
                 return null;
             }
         }

@@ -79,15 +79,18 @@ namespace MatchSnap
         /// </summary>
         static Bitmap Capture(Rectangle b)
         {
+            Bitmap bmp = null;
             try
             {
-                var bmp = new Bitmap(b.Width, b.Height, PixelFormat.Format32bppRgb);
+                bmp = new Bitmap(b.Width, b.Height, PixelFormat.Format32bppRgb);
                 using (var gfx = Graphics.FromImage(bmp))
                     gfx.CopyFromScreen(b.X, b.Y, 0, 0, b.Size, CopyPixelOperation.SourceCopy);
                 return bmp;
             }
             catch
             {
+                // A copy that fails after the bitmap was made, e.g. while the session is locked.
+                if (bmp != null) bmp.Dispose();
                 return null;
             }
         }
@@ -278,6 +281,7 @@ namespace MatchSnap
                 if (idx < 0 || idx >= screens.Length || idx == current) return;
                 current = idx;
                 dragging = false;
+                bar.Visible = true;
                 UpdateButtons();
                 Rescale();
             }
@@ -295,6 +299,8 @@ namespace MatchSnap
                     // Gives the window time to actually vanish from the screen before it is
                     // captured.
                     await Task.Delay(250);
+                    // Escape during the delay closed and disposed the picker.
+                    if (IsDisposed) return;
                     for (int i = 0; i < screens.Length; i++)
                     {
                         // Capture may return null, which leaves that screen showing the capture
@@ -306,12 +312,13 @@ namespace MatchSnap
                 finally
                 {
                     // In finally, so the picker becomes visible again even if a capture throws.
-                    Opacity = 1;
+                    if (!IsDisposed) Opacity = 1;
                     refreshing = false;
                 }
                 // The old selection no longer matches the new pixels, and scaled must be rebuilt
                 // from the new snapshot.
                 dragging = false;
+                bar.Visible = true;
                 Rescale();
             }
 
@@ -426,8 +433,8 @@ namespace MatchSnap
                 // used.
                 if (e.Button != MouseButtons.Left || scaled == null) return;
                 dragging = true;
-                // Hidden while dragging. It comes back only after a too-small drag, because a
-                // successful one closes the form.
+                // Hidden while dragging. A successful drag closes the form; a too-small one, or a
+                // switch or refresh that drops the drag, shows it again.
                 bar.Visible = false;
                 // Both corners start at the press point, so the selection starts empty. Points are
                 // clamped to the snapshot.
