@@ -34,16 +34,16 @@ namespace MatchSnap
             sample = string.IsNullOrEmpty(sampleText) ? "641" : sampleText;
 
             Text = "Tablet colors";
-            Font = new System.Drawing.Font("Segoe UI", 9F);
+            Font = new Font("Segoe UI", 9F);
             AutoScaleMode = AutoScaleMode.Dpi;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
             // Scale the fixed sizes by hand for the current DPI.
-            float su = CurrentAutoScaleDimensions.Width / 96f;
-            // At 144 DPI, su is 1.5, giving a 630 × 450 client area.
-            ClientSize = new Size((int)(420 * su), (int)(300 * su));
+            float scale = CurrentAutoScaleDimensions.Width / 96f;
+            // At 144 DPI, scale is 1.5, giving a 630 × 450 client area.
+            ClientSize = new Size((int)(420 * scale), (int)(300 * scale));
 
             TableLayoutPanel root = new TableLayoutPanel();
             root.Dock = DockStyle.Fill;
@@ -67,7 +67,7 @@ namespace MatchSnap
             reset.Text = "Reset (black / white)";
             reset.AutoSize = true;
             reset.Margin = new Padding(12, 3, 0, 3);
-            reset.Click += (o, e) => { Back = DefaultBack; Fore = DefaultText; Refresh2(); };
+            reset.Click += (o, e) => { Back = DefaultBack; Fore = DefaultText; ShowColors(); };
             pick.Controls.Add(reset);
 
             // --- preview strip ---
@@ -102,7 +102,7 @@ namespace MatchSnap
             root.Controls.Add(buttons, 0, 2);
             Controls.Add(root);
 
-            Refresh2();
+            ShowColors();
         }
 
         Control MakeSwatch(Button btn, string label, Func<Color> get, Action<Color> set)
@@ -116,9 +116,9 @@ namespace MatchSnap
             l.AutoSize = true;
             l.Margin = new Padding(0, 8, 6, 0);
             row.Controls.Add(l);
-            float su = CurrentAutoScaleDimensions.Width / 96f;
+            float scale = CurrentAutoScaleDimensions.Width / 96f;
             // 56 × 28 at 96 DPI, scaled like the dialog size.
-            btn.Size = new Size((int)(56 * su), (int)(28 * su));
+            btn.Size = new Size((int)(56 * scale), (int)(28 * scale));
             btn.FlatStyle = FlatStyle.Flat;
             btn.FlatAppearance.BorderColor = Color.Gray;
             btn.Click += (o, e) =>
@@ -132,7 +132,7 @@ namespace MatchSnap
                     if (cd.ShowDialog(this) == DialogResult.OK) set(cd.Color);
                     customColors = cd.CustomColors;   // keep custom swatches across uses
                 }
-                Refresh2();
+                ShowColors();
             };
             row.Controls.Add(btn);
             return row;
@@ -142,7 +142,7 @@ namespace MatchSnap
         /// Call this after any change to Back or Fore: it recolours both swatch buttons and
         /// repaints the preview.
         /// </summary>
-        void Refresh2()
+        void ShowColors()
         {
             backBtn.BackColor = Back;
             textBtn.BackColor = Fore;
@@ -159,14 +159,14 @@ namespace MatchSnap
             // 110 px.
             float size = Math.Max(8f, r.Height * 0.55f);
             // shrink the sample so it fits, so a longer match string still shows
-            using (Font probe = new System.Drawing.Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel))
+            using (Font probe = new Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel))
             {
                 SizeF m = g.MeasureString(sample, probe);
                 // Scales the font so the text fits 90% of the width. With a 400 px panel and 500
                 // px of text, the limit is 360 px, so size is multiplied by 0.72.
                 if (m.Width > r.Width * 0.9f) size *= r.Width * 0.9f / m.Width;
             }
-            using (Font f = new System.Drawing.Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel))
+            using (Font f = new Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel))
             using (SolidBrush fore = new SolidBrush(Fore))
             using (StringFormat sf = new StringFormat())
             {
