@@ -32,7 +32,7 @@ namespace MatchSnap
         //    debugging is off
         public static string Classify(IEnumerable<Device> devices)
         {
-            bool sawDownload = false, sawAdb = false;
+            bool sawSamsung = false, sawAdb = false;
             foreach (var d in devices)
             {
                 // A missing ID or name becomes empty, so it matches nothing.
@@ -45,12 +45,12 @@ namespace MatchSnap
                 // A driver error ends the scan at once and takes precedence over the debugging-off
                 // result.
                 if ((samsung || adb) && d.Error != 0) return DriverMissing;
-                if (samsung) sawDownload = true;
+                if (samsung) sawSamsung = true;
                 if (adb) sawAdb = true;
             }
             // DebuggingOff needs a matching-ID device and no ADB-named device anywhere in the
             // snapshot. An empty snapshot gives null.
-            return sawDownload && !sawAdb ? DebuggingOff : null;
+            return sawSamsung && !sawAdb ? DebuggingOff : null;
         }
 
         // The live check; null when nothing conclusive (e.g. WMI unavailable).
