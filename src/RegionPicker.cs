@@ -50,7 +50,7 @@ namespace MatchSnap
             Screen[] screens = OrderedScreens();
             int start = -1;
             if (previous != null)
-                start = ScreenNumberOf((Rectangle)previous) - 1;
+                start = ScreenNumberOf(previous.Value) - 1;
             // ScreenNumberOf returns 0 when the previous region lies on no screen, which leaves
             // start at -1 and falls through to here.
             if (start < 0)
@@ -178,9 +178,9 @@ namespace MatchSnap
                     int idx = i;
                     Screen s = screens[i];
                     string t = "Screen " + (i + 1) + "  " + s.Bounds.Width + "×" + s.Bounds.Height;
-                    if (s.Primary) t += "  " + "main";
+                    if (s.Primary) t += "  main";
                     // The host is recognised by equal bounds, as in PickAsync.
-                    if (s.Bounds == hostBounds) t += "  " + "(this one)";
+                    if (s.Bounds == hostBounds) t += "  (this one)";
                     Button btn = MakeButton(t);
                     btn.Click += (o, e) => Switch(idx);
                     screenButtons[i] = btn;
@@ -209,7 +209,6 @@ namespace MatchSnap
                 canvas.MouseMove += CanvasMouseMove;
                 canvas.MouseUp += CanvasMouseUp;
 
-                canvas.Dock = DockStyle.Fill;
                 Controls.Add(canvas);
                 // The bar is not docked and overlays the filled canvas. BringToFront keeps it
                 // drawn above the canvas.
