@@ -254,7 +254,7 @@ namespace MatchSnap
                 // clicking Set again keeps connected tablets.
                 if (!server.IsRunning || server.Port != port) server.Start(port);
             }
-            catch (System.Net.Sockets.SocketException ex)
+            catch (SocketException ex)
             {
                 MessageBox.Show(this,
                     "Port " + port + " cannot be used (another program may be using it). Please choose another port.\n\n" + ex.Message,
