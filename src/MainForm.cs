@@ -631,9 +631,8 @@ namespace MatchSnap
 
         private string UsbText()
         {
-            // The driver button appears only when the hint equals this exact text, so this wording
-            // must match what AdbBridge reports character for character.
-            bool needsDriver = usb.Connected == 0 && usb.Hint == "tablet found on USB, but its driver is missing: install \"Samsung Android USB Driver\" (developer.samsung.com/android-usb-driver), then unplug and plug in again";
+            // The driver button appears only when AdbBridge reports the missing-driver hint.
+            bool needsDriver = usb.Connected == 0 && usb.Hint == UsbDiagnosis.DriverMissing;
             // While installing, the button stays visible even if the hint changes, and it is
             // disabled so the installer cannot be started twice.
             driverBtn.Visible = needsDriver || driverState == "installing";
